@@ -140,9 +140,8 @@ namespace CloseApp
                             {
                                 Console.Out.WriteLine(", closing application by force (kill)");
                                 p.Kill();
-                                // Kill does not wait, so the process may still report running here
-                                // even when termination succeeds.
-                                if (!p.HasExited)
+                                // Kill does not wait, so the process gets the same timeout to exit.
+                                if (!p.WaitForExit(timeout * 1000))
                                 {
                                     Console.Out.WriteLine("Closing FAILED!");
                                 }

@@ -131,6 +131,7 @@ namespace CloseApp.Tests
                 {
                     string output = Run("/f", "/T=5", "\"" + sleep + "\"");
                     Assert.Contains("Process NOT closed, closing application by force (kill)", output);
+                    Assert.DoesNotContain("Closing FAILED!", output);
                     Assert.True(p.WaitForExit(5000));
                 }
                 finally
