@@ -235,9 +235,9 @@ namespace CloseApp
             }
             if (i < parameters.Count)
             {
-                // On a non-numeric value such as "/T=abc", int.TryParse sets timeout to 0 rather
-                // than keeping the setting, so there is no wait at all.
-                int.TryParse(parameters[i].Substring(3), out timeout);
+                // A non-numeric value such as "/T=abc" keeps the setting.
+                if (!int.TryParse(parameters[i].Substring(3), out timeout))
+                    timeout = Properties.Settings.Default.ApplicationCloseTimeout;
             }
             CloseApplication(applicationName, parameters.Contains("/F"), timeout);
             Console.Out.WriteLine("Done...");
