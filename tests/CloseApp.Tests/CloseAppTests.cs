@@ -35,7 +35,7 @@ namespace CloseApp.Tests
             return copy;
         }
 
-        // The xterm's window is up once its child runs sleep.
+        // The xterm's window is up once its child runs sleep; Kill(true) ends that child too.
         private static Process StartXterm(string xterm, string title, params string[] command)
         {
             ProcessStartInfo info = new ProcessStartInfo(xterm);
@@ -94,7 +94,7 @@ namespace CloseApp.Tests
                 }
                 finally
                 {
-                    if (!p.HasExited) p.Kill();
+                    if (!p.HasExited) p.Kill(true);
                 }
             }
         }
@@ -116,7 +116,7 @@ namespace CloseApp.Tests
                 }
                 finally
                 {
-                    if (!p.HasExited) p.Kill();
+                    if (!p.HasExited) p.Kill(true);
                 }
             }
         }
