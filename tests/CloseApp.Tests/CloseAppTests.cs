@@ -13,11 +13,7 @@ namespace CloseApp.Tests
     {
         private static string Run(params string[] args)
         {
-            ProcessStartInfo info = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "CloseApp"));
-            foreach (string arg in args)
-            {
-                info.ArgumentList.Add(arg);
-            }
+            ProcessStartInfo info = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "CloseApp"), args);
             info.RedirectStandardOutput = true;
             using (Process p = Process.Start(info))
             {
@@ -38,12 +34,7 @@ namespace CloseApp.Tests
         // The xterm's window is up once its child runs sleep; Kill(true) ends that child too.
         private static Process StartXterm(string xterm, string title, params string[] command)
         {
-            ProcessStartInfo info = new ProcessStartInfo(xterm);
-            foreach (string arg in new[] { "-T", title, "-e" }.Concat(command))
-            {
-                info.ArgumentList.Add(arg);
-            }
-            Process p = Process.Start(info);
+            Process p = Process.Start(xterm, new[] { "-T", title, "-e" }.Concat(command));
             string children = "/proc/" + p.Id + "/task/" + p.Id + "/children";
             Stopwatch watch = Stopwatch.StartNew();
             while (!File.ReadAllText(children).Split(' ', StringSplitOptions.RemoveEmptyEntries)
