@@ -236,8 +236,9 @@ namespace CloseApp
             if (i < parameters.Count)
             {
                 // A non-numeric value such as "/T=abc" keeps the setting.
-                if (!int.TryParse(parameters[i].Substring(3), out timeout))
-                    timeout = Properties.Settings.Default.ApplicationCloseTimeout;
+                int seconds;
+                if (int.TryParse(parameters[i].Substring(3), out seconds))
+                    timeout = seconds;
             }
             CloseApplication(applicationName, parameters.Contains("/F"), timeout);
             Console.Out.WriteLine("Done...");
