@@ -29,6 +29,10 @@ namespace CloseApp
         private static extern IntPtr SendMessage(IntPtr hWnd, uint Msg, uint wParam, uint lParam);
 
         [DllImport("user32.dll")]
+        private static extern IntPtr SendMessageTimeout(IntPtr hWnd, uint Msg, uint wParam, uint lParam,
+           uint fuFlags, uint uTimeout, out IntPtr lpdwResult);
+
+        [DllImport("user32.dll")]
         private static extern IntPtr GetWindowText(IntPtr hWnd,
            System.Text.StringBuilder Text, int maxCount);
 
@@ -65,7 +69,7 @@ namespace CloseApp
                             pwind = GetParent(pwind);
                         }
 
-                        GetWindowText(pwind, title, title.MaxCapacity);
+                        GetWindowText(pwind, title, title.Capacity);
 
                         // Untitled windows are skipped and the scan continues with the next
                         // window.
@@ -75,9 +79,12 @@ namespace CloseApp
                             Console.Out.WriteLine("Closing window: " + title);
 
                             retval = true;
-                            IntPtr ret = SendMessage(pwind, 0x0010, 0, 0x80000000);//WM_CLOSE                            
-                            SendMessage(pwind, 0x0011, 0, 0x80000000);//WM_QUERYENDSESSION
-                            IntPtr ret2 = SendMessage(pwind, 0x16, 0, 0x80000000);//WM_ENDSESSION
+                            // Flag 2 is SMTO_ABORTIFHUNG: a send to a hung window gives up at once and
+                            // no send waits longer than the timeout; one that gives up leaves zero.
+                            IntPtr ret, ret2, ignored;
+                            SendMessageTimeout(pwind, 0x0010, 0, 0x80000000, 2, (uint)(timeout * 1000), out ret);//WM_CLOSE
+                            SendMessageTimeout(pwind, 0x0011, 0, 0x80000000, 2, (uint)(timeout * 1000), out ignored);//WM_QUERYENDSESSION
+                            SendMessageTimeout(pwind, 0x16, 0, 0x80000000, 2, (uint)(timeout * 1000), out ret2);//WM_ENDSESSION
                             // The wait happens only if the process is still running and WM_CLOSE
                             // or WM_ENDSESSION returned zero.
                             if (!proc.HasExited && (ret == IntPtr.Zero || ret2 == IntPtr.Zero))
@@ -139,7 +146,16 @@ namespace CloseApp
                             if (force)
                             {
                                 Console.Out.WriteLine(", closing application by force (kill)");
-                                p.Kill();
+                                try
+                                {
+                                    p.Kill();
+                                }
+                                catch (Exception)
+                                {
+                                    // A refused kill, such as access denied, is reported, not ignored.
+                                    Console.Out.WriteLine("Closing FAILED!");
+                                    continue;
+                                }
                                 // Kill does not wait, so the process gets the same timeout to exit.
                                 if (!p.WaitForExit(timeout * 1000))
                                 {

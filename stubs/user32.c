@@ -1,6 +1,6 @@
 /*
- * Stand-in for the six user32.dll functions that src/Program.cs calls (GetTopWindow, GetWindow,
- * GetWindowThreadProcessId, GetParent, GetWindowText, SendMessage), working on X11 top-level
+ * Stand-in for the user32.dll functions that src/Program.cs calls (GetTopWindow, GetWindow,
+ * GetWindowThreadProcessId, GetParent, GetWindowText, SendMessageTimeout), working on X11 top-level
  * windows. A window handle is the X window id; the display is $DISPLAY, opened once. Where no
  * display opens, every function answers 0 (no windows). Built as libuser32.dll.so by
  * src/CloseApp.csproj on any OS but Windows.
@@ -102,7 +102,7 @@ intptr_t GetWindowText(uintptr_t hWnd, char *text, int maxCount)
     int length = 0;
     if (maxCount > 0) text[0] = 0;
     if (!display || !XFetchName(display, hWnd, &name) || !name) return 0;
-    /* snprintf writes only the title and its terminating 0, however large maxCount is. */
+    /* Like GetWindowText, writes at most maxCount characters, the terminating 0 included. */
     length = snprintf(text, maxCount, "%s", name);
     XFree(name);
     return length;
@@ -123,4 +123,12 @@ intptr_t SendMessage(uintptr_t hWnd, unsigned int msg, unsigned int wParam, unsi
     XSendEvent(display, hWnd, False, NoEventMask, &event);
     XFlush(display);
     return 0;
+}
+
+intptr_t SendMessageTimeout(uintptr_t hWnd, unsigned int msg, unsigned int wParam, unsigned int lParam,
+    unsigned int fuFlags, unsigned int uTimeout, intptr_t *lpdwResult)
+{
+    /* XSendEvent does not wait for the window, so the flags and the timeout change nothing. */
+    *lpdwResult = SendMessage(hWnd, msg, wParam, lParam);
+    return 1;
 }

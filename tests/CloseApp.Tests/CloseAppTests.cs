@@ -74,12 +74,14 @@ namespace CloseApp.Tests
         public void ClosesWindow()
         {
             string xterm = CopyProgram("/usr/bin/xterm");
-            using (Process p = StartXterm(xterm, "closeapp-window", "sleep", "60"))
+            // A title longer than the 250-character buffer is cut to 249 characters and a 0.
+            string title = "closeapp-window" + new string('-', 5000);
+            using (Process p = StartXterm(xterm, title, "sleep", "60"))
             {
                 try
                 {
                     string output = Run("/T=10", "\"" + xterm + "\"");
-                    Assert.Contains("Closing window: closeapp-window", output);
+                    Assert.Contains("Closing window: " + title.Substring(0, 249) + Environment.NewLine, output);
                     Assert.Contains("Application is closed.", output);
                     Assert.True(p.WaitForExit(5000));
                 }
