@@ -146,18 +146,18 @@ namespace CloseApp
                             if (force)
                             {
                                 Console.Out.WriteLine(", closing application by force (kill)");
+                                bool killed = false;
                                 try
                                 {
                                     p.Kill();
+                                    // Kill does not wait, so the process gets the same timeout to exit.
+                                    killed = p.WaitForExit(timeout * 1000);
                                 }
                                 catch (Exception)
                                 {
-                                    // A refused kill, such as access denied, is reported, not ignored.
-                                    Console.Out.WriteLine("Closing FAILED!");
-                                    continue;
+                                    // A refused kill, such as access denied, is reported below as a failure.
                                 }
-                                // Kill does not wait, so the process gets the same timeout to exit.
-                                if (!p.WaitForExit(timeout * 1000))
+                                if (!killed)
                                 {
                                     Console.Out.WriteLine("Closing FAILED!");
                                 }
