@@ -58,14 +58,14 @@ namespace CloseApp
 
                         System.Text.StringBuilder title = new System.Text.StringBuilder(250);
 
-                        List<IntPtr> tmp = new List<IntPtr>();
-                        tmp.Add(pwind);
+                        List<IntPtr> windowChain = new List<IntPtr>();
+                        windowChain.Add(pwind);
 
                         // Climbs to the root ancestor so the message goes to the outermost window,
                         // not a child.
                         while (GetParent(pwind) != IntPtr.Zero)
                         {
-                            tmp.Add(GetParent(pwind));
+                            windowChain.Add(GetParent(pwind));
                             pwind = GetParent(pwind);
                         }
 
