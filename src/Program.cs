@@ -44,8 +44,8 @@ namespace CloseApp
         {
             IntPtr TopWind = GetTopWindow(IntPtr.Zero);
             Process proc = Process.GetProcessById(ProcessId);
-            bool retval = false;
-            while (TopWind != IntPtr.Zero && !retval)
+            bool windowHandled = false;
+            while (TopWind != IntPtr.Zero && !windowHandled)
             {
                 // Any failure on one window is swallowed so the scan goes on with the next window.
                 try
@@ -78,7 +78,7 @@ namespace CloseApp
 
                             Console.Out.WriteLine("Closing window: " + title);
 
-                            retval = true;
+                            windowHandled = true;
                             // Flag 2 is SMTO_ABORTIFHUNG: a send to a hung window gives up at once and
                             // no send waits longer than the timeout; one that gives up leaves zero.
                             IntPtr ret, ret2, ignored;
